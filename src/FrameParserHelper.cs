@@ -63,7 +63,8 @@ namespace OblaLia.CommunicationClassLibrary
                 foreach (var dataToCheck in dataToParse)
                 {
                     // The last SynchLength bytes are never scanned, so a run ending there is found
-                    // on a later call once more bytes arrive.
+                    // on a later call once more bytes arrive; a run already started before them is
+                    // kept for that call.
                     if (currentIndex >= dataToParse.Count - FrameFactory.SynchLength)
                     {
                         break;
@@ -99,7 +100,11 @@ namespace OblaLia.CommunicationClassLibrary
 
                 //removing or parsing
                 if (!overFrameYet)
-                    dataToParse.RemoveRange(0, currentIndex);
+                {
+                    // Only the bytes before the started run go, and the rest waits for more data.
+                    dataToParse.RemoveRange(0, currentIndex - framesStartIndex);
+                    break;
+                }
                 else
                 {
                     // This removes the bytes before the run, 2 + 1 - 2 = 1 in the example, leaving
