@@ -65,13 +65,16 @@ namespace OblaLia.CommunicationClassLibrary
 
         public override bool EndCommunication()
         {
-            // Cleared first so the worker's inner loop ends; the listener is not stopped here.
+            // Cleared first so the worker's inner loop ends; stopping the listener frees the port
+            // and cuts off an accept that waits for a client.
             IsConnected = false;
             if (client != null)
             {
                 FirePreviewDicconnected();
                 client.Close();
             }
+            if (listener != null)
+                listener.Stop();
             return true;
         }
 
@@ -107,9 +110,17 @@ namespace OblaLia.CommunicationClassLibrary
                 Thread.Sleep(10);
                 if (IsConnected)
                 {
-                    // Blocks until a client connects, and only one client is served at a time.
-                    client = listener.AcceptTcpClient();
-                    networkStream = client.GetStream();
+                    // Blocks until a client connects, and only one client is served at a time; an
+                    // accept cut off by EndCommunication goes back to the running check.
+                    try
+                    {
+                        client = listener.AcceptTcpClient();
+                        networkStream = client.GetStream();
+                    }
+                    catch (Exception)
+                    {
+                        continue;
+                    }
                 }
                 while (IsConnected)
                 {
