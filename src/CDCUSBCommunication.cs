@@ -88,7 +88,7 @@ namespace OblaLia.CommunicationClassLibrary
                 sendQueue.CompleteAdding();
             }
 
-            Dispose();
+            base.Dispose(disposing);
             disposed = true;
         }
     }
