@@ -81,7 +81,9 @@ namespace OblaLia.CommunicationClassLibrary
         public override bool Send(byte[] data, uint bytesToWrite)
         {
             // The copy lets callers reuse data at once, and only the first bytesToWrite bytes are
-            // sent.
+            // sent; like the serial channel, a count larger than the array is refused.
+            if (data.Length < bytesToWrite)
+                return false;
             byte[] dataCopy = new byte[bytesToWrite];
             Buffer.BlockCopy(data, 0, dataCopy, 0, (int)bytesToWrite);
 
@@ -110,10 +112,13 @@ namespace OblaLia.CommunicationClassLibrary
                 Thread.Sleep(10);
                 if (IsConnected)
                 {
-                    // Blocks until a client connects, and only one client is served at a time; an
-                    // accept cut off by EndCommunication goes back to the running check.
+                    // Blocks until a client connects, and only one client is served at a time, so
+                    // the previous one is closed first; an accept cut off by EndCommunication goes
+                    // back to the running check.
                     try
                     {
+                        if (client != null)
+                            client.Close();
                         client = listener.AcceptTcpClient();
                         networkStream = client.GetStream();
                     }
@@ -150,6 +155,10 @@ namespace OblaLia.CommunicationClassLibrary
 
                     try
                     {
+                        // A client that has left, or only stopped sending, makes its socket
+                        // readable with nothing to read; it is left once another client waits.
+                        if (client.Client.Poll(0, SelectMode.SelectRead) && client.Available == 0 && listener.Pending())
+                            break;
                         if (!networkStream.DataAvailable)
                             networkStream = client.GetStream();
                     }
@@ -162,22 +171,22 @@ namespace OblaLia.CommunicationClassLibrary
 
 
                     // Each read takes up to 1024 bytes into one reused buffer, so handlers always
-                    // see the same array with numRecv valid bytes.
-                    while (networkStream.DataAvailable)
+                    // see the same array with numRecv valid bytes; a failed read, or a stream
+                    // closed by EndCommunication, leaves the client like the checks above.
+                    try
                     {
-                        try
+                        while (networkStream.DataAvailable)
                         {
                             numRecv = networkStream.Read(receivingBuffer, 0, receivingBuffer.Length);
                             if (numRecv > 0)
                                 OnReceivingBytes(receivingBuffer, (uint)numRecv);
                         }
-                        catch (Exception)
-                        {
-                            listener.Stop();
-                            listener.Start();
-                            break;
-
-                        }
+                    }
+                    catch (Exception)
+                    {
+                        listener.Stop();
+                        listener.Start();
+                        break;
 
                     }
                     Thread.Sleep(1);

@@ -1,6 +1,6 @@
 /*
  * TCPIPCommunication as a one-client server on 127.0.0.1: bytes both ways, reopening after
- * EndCommunication, and a worker that ends on Dispose.
+ * EndCommunication, the next client after one has left, and a worker that ends on Dispose.
  */
 using System.Net;
 using System.Net.Sockets;
@@ -62,6 +62,27 @@ namespace OblaLia.CommunicationClassLibrary.Tests
                     tcp.BytesSentDeliverer.BytesTransfered -= onSent;
                     // The worker leaves the ended client's loop on its next pass.
                     Thread.Sleep(50);
+                }
+            }
+        }
+
+        [Fact]
+        public void ServesTheNextClientAfterOneHasLeft()
+        {
+            int port = FreePort();
+            using (var tcp = new TCPIPCommunication())
+            {
+                byte last = 0;
+                tcp.BytesReceivedDeliverer.BytesTransfered += (s, e) => last = e.Data[e.Data.Length - 1];
+                Assert.True(tcp.EstablishCommunication(IPAddress.Loopback, port));
+                for (byte b = 1; b <= 2; b++)
+                {
+                    using (var client = new TcpClient())
+                    {
+                        client.Connect(IPAddress.Loopback, port);
+                        client.GetStream().Write(new[] { b }, 0, 1);
+                        Assert.True(Wait.Until(() => last == b));
+                    }
                 }
             }
         }
