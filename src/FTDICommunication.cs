@@ -4,7 +4,8 @@
  * sets IsConnected. The constructor starts two background threads that run for the object's whole
  * life: one polls Read and hands each chunk to OnReceivingBytes, and the other checks every 500 ms
  * that the device is still open. Both loops read the shared connected flag. Send serialises writes
- * under synchObject, and Dispose clears running so both loops exit on their next pass.
+ * under synchObject, and Dispose clears running so both loops exit on their next pass, then ends
+ * the communication.
  */
 using System;
 using System.Collections.Concurrent;
@@ -128,14 +129,17 @@ namespace OblaLia.CommunicationClassLibrary
                             ftStatus = myFtdiDevice.GetCOMPort(out portName);
                             if (ftStatus == FTDI.FT_STATUS.FT_OK && comName == portName)
                             {
-                                // IsConnected becomes true only if all three settings succeed;
-                                // SetTimeouts(1, 1) sets 1 ms read and write timeouts so Read in
-                                // the receive loop returns quickly.
+                                // IsConnected becomes true only if all three settings succeed,
+                                // else the device is closed and the call fails; SetTimeouts(1, 1)
+                                // sets 1 ms read and write timeouts so Read in the receive loop
+                                // returns quickly.
                                 if (myFtdiDevice.SetBaudRate(baudRate) == FTDI.FT_STATUS.FT_OK
                                     && myFtdiDevice.SetLatency(latency) == FTDI.FT_STATUS.FT_OK
                                     && myFtdiDevice.SetTimeouts(1, 1) == FTDI.FT_STATUS.FT_OK)
                                     IsConnected = true;
-                                return ftStatus == FTDI.FT_STATUS.FT_OK;
+                                else
+                                    myFtdiDevice.Close();
+                                return IsConnected;
                             }
                         }
                         myFtdiDevice.Close();
@@ -206,9 +210,9 @@ namespace OblaLia.CommunicationClassLibrary
 
         public void Dispose()
         {
-            // Stops both background loops after their current sleep; closing the device is done by
-            // EndCommunication.
+            // Stops both background loops after their current sleep and closes the device.
             running = false;
+            EndCommunication();
         }
     }
 

@@ -46,6 +46,10 @@ namespace OblaLia.CommunicationClassLibrary.Tests
             {
                 Assert.False(first.EstablishCommunication("COM42"));
                 Assert.False(first.IsConnected);
+                // A refused baud rate fails the call and leaves the device free.
+                Assert.False(first.EstablishCommunication("COM8", 0));
+                Assert.True(second.EstablishCommunication("COM8"));
+                second.EndCommunication();
                 Assert.True(first.EstablishCommunication("COM8"));
                 Assert.False(second.EstablishCommunication("COM8"));
                 first.EndCommunication();

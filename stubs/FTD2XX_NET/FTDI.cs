@@ -4,8 +4,8 @@
  * environment variable FTD2XX_STUB_DEVICES, e.g. "FT000001=COM7;FT000002=COM8" (serial
  * number=port name), read once into one table for the whole process, so what one FTDI object sets
  * another sees. Each device is a loopback plug: what Write sends, Read returns. A device open in
- * one FTDI object cannot be opened by another until it is closed. Each setting that reaches a
- * device is written as one line to standard error.
+ * one FTDI object cannot be opened by another until it is closed. A baud rate of 0 is refused.
+ * Each setting that reaches a device is written as one line to standard error.
  */
 using System;
 using System.Collections.Generic;
@@ -22,7 +22,8 @@ namespace FTD2XX_NET
             FT_DEVICE_NOT_FOUND,
             FT_DEVICE_NOT_OPENED,
             FT_IO_ERROR,
-            FT_INVALID_PARAMETER
+            FT_INVALID_PARAMETER,
+            FT_INVALID_BAUD_RATE
         }
 
         public class FT_DEVICE_INFO_NODE
@@ -130,6 +131,8 @@ namespace FTD2XX_NET
 
         public FT_STATUS SetBaudRate(UInt32 BaudRate)
         {
+            if (BaudRate == 0)
+                return FT_STATUS.FT_INVALID_BAUD_RATE;
             return Report("baud rate", BaudRate);
         }
 
