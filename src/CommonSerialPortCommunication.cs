@@ -30,7 +30,7 @@ namespace OblaLia.CommunicationClassLibrary
                         while ((numToRead = serialPort.BytesToRead) > 0)
                         {
                             byte[] recvData = new byte[numToRead];
-                            serialPort.Read(recvData, 0, numToRead);
+                            numToRead = serialPort.Read(recvData, 0, numToRead);
                             OnReceivingBytes(recvData, (UInt32)numToRead);
                         }
                     }

@@ -49,7 +49,7 @@ namespace OblaLia.CommunicationClassLibrary
                 if ((numToRead = serialPort.BytesToRead) > 0)
                 {
                     byte[] recvData = new byte[numToRead];
-                    serialPort.Read(recvData, 0, numToRead);
+                    numToRead = serialPort.Read(recvData, 0, numToRead);
                     OnReceivingBytes(recvData, (UInt32)numToRead);
                 }
             }
