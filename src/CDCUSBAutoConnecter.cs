@@ -79,9 +79,10 @@ namespace OblaLia.CommunicationClassLibrary
                 foreach (ManagementObject o in deviceCollection)
                 {
                     tmp = o["PNPDeviceID"].ToString();
-                    // "vid\S*" lets any non-space characters stand between the tag and the id, so
-                    // "VID_0483" matches vid "0483"; case is ignored.
-                    if (Regex.IsMatch(tmp, "vid\\S*" + this.vid, RegexOptions.IgnoreCase) && Regex.IsMatch(tmp, "pid\\S*" + this.pid, RegexOptions.IgnoreCase))
+                    // "vid[^0-9A-Fa-f]*" lets separators but no hex digits stand between the tag and
+                    // the id, so "VID_0483" matches vid "0483" but "VID_1234&PID_0483" does not;
+                    // case is ignored.
+                    if (Regex.IsMatch(tmp, "vid[^0-9A-Fa-f]*" + this.vid, RegexOptions.IgnoreCase) && Regex.IsMatch(tmp, "pid[^0-9A-Fa-f]*" + this.pid, RegexOptions.IgnoreCase))
                     {
                         // DeviceID of a Win32_SerialPort is the port name, which is what the
                         // connect call needs.
