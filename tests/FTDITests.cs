@@ -32,7 +32,6 @@ namespace OblaLia.CommunicationClassLibrary.Tests
             }
             finally
             {
-                ftdi.EndCommunication();
                 ftdi.Dispose();
             }
         }
@@ -57,8 +56,6 @@ namespace OblaLia.CommunicationClassLibrary.Tests
             }
             finally
             {
-                first.EndCommunication();
-                second.EndCommunication();
                 first.Dispose();
                 second.Dispose();
             }
@@ -112,7 +109,6 @@ namespace OblaLia.CommunicationClassLibrary.Tests
             }
             finally
             {
-                ftdi.EndCommunication();
                 ftdi.Dispose();
             }
         }
@@ -141,7 +137,6 @@ namespace OblaLia.CommunicationClassLibrary.Tests
             finally
             {
                 sender.Dispose();
-                ftdi.EndCommunication();
                 ftdi.Dispose();
             }
         }
