@@ -19,7 +19,7 @@ namespace OblaLia.CommunicationClassLibrary
         /// <summary>
         /// Largest number of bytes a single Read in the receive loop asks for.
         /// </summary>
-        private const UInt32 ReceiveDataBuffer = 256;
+        private const UInt32 ReceiveDataBufferSize = 256;
         private bool isConnected = false;
         private Thread receivingTask, trackConnectionTask;
         private object synchObject = new object();
@@ -29,7 +29,7 @@ namespace OblaLia.CommunicationClassLibrary
         /// One array reused for every read, so OnReceivingBytes always gets this same array, and
         /// only its first receivedBytes entries are valid for that call.
         /// </summary>
-        private byte[] receiveDataBuffer = new byte[ReceiveDataBuffer];
+        private byte[] receiveDataBuffer = new byte[ReceiveDataBufferSize];
         public FTDICommunication()
         {
             // The threads start before any connection exists, and both loops stay idle until
@@ -56,7 +56,7 @@ namespace OblaLia.CommunicationClassLibrary
                     // Drains the driver for as long as a read succeeds and returns bytes, so a
                     // burst larger than 256 bytes arrives as several callbacks; a zero-byte or
                     // failed read drops back to the 1 ms sleep.
-                    while ((ftStatus = myFtdiDevice.Read(receiveDataBuffer, ReceiveDataBuffer, ref receivedBytes)) == FTDI.FT_STATUS.FT_OK && receivedBytes != 0)
+                    while ((ftStatus = myFtdiDevice.Read(receiveDataBuffer, ReceiveDataBufferSize, ref receivedBytes)) == FTDI.FT_STATUS.FT_OK && receivedBytes != 0)
                     {
 						OnReceivingBytes(receiveDataBuffer, receivedBytes);
                     }
