@@ -125,7 +125,7 @@ namespace OblaLia.CommunicationClassLibrary
                         // taking them only in order, so stop bits without data bits, or data bits
                         // without parity, are ignored; for example ("COM1", 115200, Parity.Even,
                         // 8) opens with SerialPort's default of one stop bit.
-                        if (hasParity && hasDataBits != false && hasStopBits)
+                        if (hasParity && hasDataBits && hasStopBits)
                             serialPort = new SerialPort(comName, baudRate, parity, dataBits, stopBits);
                         else
                             if (hasParity && hasDataBits)
