@@ -12,7 +12,7 @@ using Xunit;
 namespace OblaLia.CommunicationClassLibrary.Tests
 {
     /// <summary>
-    /// A polling channel that keeps the arguments of its last open and shows its port.
+    /// A polling channel that keeps the arguments of its last open.
     /// </summary>
     public class RecordingChannel : CommonSerialPortCommunication
     {
